@@ -1,0 +1,71 @@
+namespace quanoZa.Helpers
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.Collections.Specialized;
+    using System.ComponentModel;
+
+    public sealed class TrulyObservableCollection<T> : ObservableCollection<T>
+
+        where T : INotifyPropertyChanged
+    {
+        #region Constructors and Destructors
+
+        public TrulyObservableCollection()
+        {
+            this.CollectionChanged += this.FullObservableCollectionCollectionChanged;
+        }
+
+        public TrulyObservableCollection(IEnumerable<T> pItems)
+            : this()
+        {
+            foreach (var item in pItems)
+            {
+                this.Add(item);
+            }
+        }
+
+        #endregion
+
+        #region Methods
+
+        private void FullObservableCollectionCollectionChanged(
+            object sender, 
+            NotifyCollectionChangedEventArgs e)
+        {
+            if (e.NewItems != null)
+            {
+                foreach (Object item in e.NewItems)
+                {
+                    ((INotifyPropertyChanged)item).PropertyChanged += this.ItemPropertyChanged;
+                }
+            }
+
+            if (e.OldItems != null)
+            {
+                foreach (Object item in e.OldItems)
+                {
+                    ((INotifyPropertyChanged)item).PropertyChanged -= this.ItemPropertyChanged;
+                }
+            }
+        }
+
+        private void ItemPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            NotifyCollectionChangedEventArgs a = new NotifyCollectionChangedEventArgs(
+                
+                NotifyCollectionChangedAction.Replace, 
+                
+                sender, 
+                
+                sender, 
+                
+                this.IndexOf((T)sender));
+
+            this.OnCollectionChanged(a);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+namespace quanoZa.Services
+{
+	public interface ILocalNotifications
+	{
+		void SendLocalNotification(string title, string description, int iconID);
+	}
+}

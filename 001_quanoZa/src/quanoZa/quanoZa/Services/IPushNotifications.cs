@@ -1,0 +1,5 @@
+namespace quanoZa.Services {
+	public interface IPushNotifications {
+		void Register();
+	}
+}

@@ -1,0 +1,6 @@
+namespace quanoZa.Services {
+	public interface ISQLite {
+		string GetDatabasePath ();
+		string GetDatabasePath (string filename);
+	}
+}
