@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.Dependency(typeof(quanoZa.Services.RestServices))]
+
 namespace quanoZa.Services
 {
     using System;

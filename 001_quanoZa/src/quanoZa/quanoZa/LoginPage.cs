@@ -208,7 +208,7 @@ namespace quanoZa {
             var _chatServices = DependencyService.Get<IChatServices>();
             var resultState = await _chatServices.Login(user);
 
-            if (resultState != null && resultState.State == AuthenticationResult.Success) {
+            if (resultState != null && resultState.State == AuthState.Success) {
                 App.CurrentUser.Id = resultState.Guid;
                 App.CurrentUser.Username = resultState.Name;
                 App.CurrentUser.Password = resultState.Token;
@@ -232,7 +232,7 @@ namespace quanoZa {
         }
 
 
-        async Task<bool> ResetPassword(object sender, EventArgs e) {
+        async void ResetPassword(object sender, EventArgs e) {
             (sender as Label).IsVisible = false;
 
             bool resultState = await DependencyService.Get<IRestServices>().ResetPswd();
@@ -243,8 +243,6 @@ namespace quanoZa {
             else {
                 messageLabel.Text = "Error while resetting password";
             }
-
-            return resultState;
         }
     }
 }

@@ -6,7 +6,6 @@ using quanoZa.ViewModels;
 using FormsPlugin.Iconize;
 using quanoZa.Helpers;
 using Acr.UserDialogs;
-using quanoZa.Stores;
 
 namespace quanoZa
 {

@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(quanoZa.Services.ChatServices))]
+
 namespace quanoZa.Services
 {
     public class ChatServices : IChatServices
@@ -74,6 +76,7 @@ namespace quanoZa.Services
 
             if (obj.NewState == ConnectionState.Connected)
             {
+                MessagingCenter.Send<IChatServices>(this, "OnConnected");
                 if (obj.OldState == ConnectionState.Connecting || obj.OldState == ConnectionState.Reconnecting)
                 {
                     if (App.IsUserLoggedIn)

@@ -8,6 +8,7 @@ using System.Net.Http;
 using quanoZa.Services;
 using quanoZa.Helpers;
 using FormsPlugin.Iconize;
+using quanoZa.Views;
 
 namespace quanoZa
 {
@@ -29,7 +30,7 @@ namespace quanoZa
         #region API
         public static string BackendURL
         {
-           get { return "https://chatbackend.example"; }
+           get { return Environment.GetEnvironmentVariable("QUANOZA_BACKEND_URL") ?? "https://chatbackend.example"; }
         }
 
         public static string BackendIP
@@ -151,9 +152,9 @@ namespace quanoZa
                 if (string.IsNullOrEmpty(CurrentUser.Password))
                     CurrentUser.Password = CurrentUser.Login;
                 Page mainPage = new ChatsListPage();
-                MainPage = new IconNavigationPage(mainPage);
+                MainPage = new BaseNavigationPage(mainPage);
             }else
-                MainPage = new IconNavigationPage(new LoginPage());
+                MainPage = new BaseNavigationPage(new LoginPage());
         }
 
 
@@ -211,7 +212,7 @@ namespace quanoZa
                 chatServices.ResetSubscriptions();
 
                 IsUserLoggedIn = false;
-                MainPage = new IconNavigationPage(new LoginPage());
+                MainPage = new BaseNavigationPage(new LoginPage());
             });
         }
 
@@ -223,7 +224,7 @@ namespace quanoZa
         public async void ChooseChat( FileAttachment fileInfo, string saveAsName)
         {
             Page mainPage = new ChatsListPage(fileInfo,saveAsName);
-            var chooseChatPage = new IconNavigationPage(mainPage);
+            var chooseChatPage = new BaseNavigationPage(mainPage);
             if (MainPage != null)
             {
                 await MainPage.Navigation.PushModalAsync(chooseChatPage);

@@ -596,7 +596,7 @@ namespace quanoZa.ViewModels
 				IsHistoryRequested = true;
 				var lastId = Messages.Where(i => !i.IsServiceMsg_Time).First().ID;
 				var messages = App.Database.GetMessages (Id, lastId);
-				if (messages.Count > 0) {
+				if (messages.Count () > 0) {
 					InsertMessages ((IEnumerable<DB.Message>)messages);
 					IsHistoryRequested = false;
 					var localId = ((DB.Message)messages.Last ()).MsgId;
