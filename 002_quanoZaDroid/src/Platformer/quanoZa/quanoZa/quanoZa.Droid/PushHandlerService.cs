@@ -101,7 +101,7 @@ namespace quanoZa.Droid
                     return;
                 }
 
-                createNotification("Unknown message details", messageText.ToString());
+                if (string.IsNullOrEmpty(message)) createNotification("Unknown message details", messageText.ToString());
             }
         }
 
