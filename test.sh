@@ -5,9 +5,9 @@ cd "$(dirname "$0")"
 dotnet build quanoZa.sln -nologo
 bash stubs/Backend/cert.sh .data/cert >/dev/null
 export SSL_CERT_FILE="$PWD/.data/cert/cert.pem"
-export QUANOZA_BACKEND_URL="https://localhost:5444"
+export QUANOZA_BACKEND_URL="https://localhost:5444" QUANOZA_BACKEND_LOG="$PWD/.data/test-backend.log"
 dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll --urls "$QUANOZA_BACKEND_URL" --certdir .data/cert \
-    > .data/test-backend.log 2>&1 &
+    > "$QUANOZA_BACKEND_LOG" 2>&1 &
 backend=$!
 trap 'kill $backend' EXIT
 for i in $(seq 60); do curl -s -o /dev/null "$QUANOZA_BACKEND_URL/api/auth/domains" && break; sleep 0.5; done

@@ -23,7 +23,7 @@ namespace quanoZa.Tests
             return new RestServices();
         }
 
-        static async Task<AuthDTO> Login(string login, string password, int domain = 1)
+        internal static async Task<AuthDTO> Login(string login, string password, int domain = 1)
         {
             BackendEnv.Init();
             var c = new ChatServices();
@@ -38,7 +38,7 @@ namespace quanoZa.Tests
         }
 
         /// <summary>A new user of the public university, signed up through RestServices.Signup.</summary>
-        static async Task<(string Login, User User)> SignupNew(string password)
+        internal static async Task<(string Login, User User)> SignupNew(string password)
         {
             string login = BackendEnv.Unique("u");
             App.CurrentUser.Login = login;

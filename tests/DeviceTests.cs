@@ -15,7 +15,7 @@ using Xunit;
 
 namespace quanoZa.Tests
 {
-    public class DeviceTests
+    public partial class DeviceTests
     {
         const string AliceId = "a11ce000-0000-4000-8000-000000000001";
 
