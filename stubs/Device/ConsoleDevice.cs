@@ -398,7 +398,6 @@ namespace Stubs
 
             IEnumerable<View> children = view is Layout<View> layout ? layout.Children.ToList()
                 : view is ContentView contentView ? new[] { contentView.Content }
-                : view is ScrollView scroll ? new[] { scroll.Content }
                 : Enumerable.Empty<View>();
             if (tap != null)
             {

@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Forms (elements, views and layouts): Element with its children taking the parent's
-// BindingContext, VisualElement, View, StackLayout, ContentView, Frame, ScrollView, Label, Span,
+// BindingContext, VisualElement, View, StackLayout, ContentView, Frame, Label, Span,
 // FormattedString, Entry, Button, Picker, ActivityIndicator, Image, ImageSource, TapGestureRecognizer.
 // Views hold their values and raise their events; no layout, measuring, drawing or animation.
 using System;
@@ -280,26 +280,6 @@ namespace Xamarin.Forms
         public Color OutlineColor { get; set; }
         public float CornerRadius { get; set; } = -1;
         public bool HasShadow { get; set; } = true;
-    }
-
-    public class ScrollView : Layout
-    {
-        View content;
-
-        public View Content
-        {
-            get { return content; }
-            set
-            {
-                content = value;
-                Adopt(value);
-            }
-        }
-
-        internal override IEnumerable<Element> LogicalChildren
-        {
-            get { return content == null ? base.LogicalChildren : base.LogicalChildren.Concat(new Element[] { content }); }
-        }
     }
 
     public class Label : View
