@@ -298,6 +298,17 @@ namespace quanoZa.Tests
                 Assert.DoesNotContain("J15 message 2\n", phone.WaitFor("J15 message 14"));
                 phone.Do("pull");
                 phone.WaitFor("J15 message 1\n");
+
+                // A pull that finds nothing older leaves no mark: the chat reopened later appends what is new.
+                phone.Do("pull");
+                phone.Do("back");
+                using (var bob = Client("bob", "bob123"))
+                {
+                    bob.Svc.SendMessage(user.Id, "J15 message 15").Wait();
+                }
+                phone.WaitFor("Bob Jones | J15 message 15");
+                phone.Tap("Bob Jones");
+                Assert.Matches(@"J15 message 14\n[\s\S]*J15 message 15", phone.WaitFor("Row: J15 message 15"));
             }
         }
 

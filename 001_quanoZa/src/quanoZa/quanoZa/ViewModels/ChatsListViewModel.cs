@@ -130,6 +130,7 @@ namespace quanoZa.ViewModels
                 chat.IsInit = true;
             }
 
+            chat.IsHistoryRequested = false;
             var lastId = chat.Messages.Count > 0 ? chat.Messages.Last().ID : 0;
             TaskHelpers.LogExceptions(_chatServices.RequestHistory(chat.Id, 0, lastId));
 
