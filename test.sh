@@ -10,5 +10,5 @@ dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll --urls "$QUANOZA_BACKEND_URL"
     > "$QUANOZA_BACKEND_LOG" 2>&1 &
 backend=$!
 trap 'kill $backend' EXIT
-for i in $(seq 60); do curl -s -o /dev/null "$QUANOZA_BACKEND_URL/api/auth/domains" && break; sleep 0.5; done
+for i in $(seq 60); do curl -s -o /dev/null --cacert "$SSL_CERT_FILE" "$QUANOZA_BACKEND_URL/api/auth/domains" && break; sleep 0.5; done
 dotnet test quanoZa.sln --no-build -nologo
