@@ -186,6 +186,13 @@ namespace quanoZa.Tests
                 Assert.Contains(Path.GetFileName(file) + ", 0Kb", phone.WaitFor(Path.GetFileName(file)));
             }
 
+            string bare = Path.Combine(NewFolder(), "README");
+            File.WriteAllText(bare, "a name with no extension");
+            using (var phone = new Phone(data, bare))
+            {
+                Assert.StartsWith("== Select chat to send ==", phone.Screen);
+            }
+
             string big = Path.Combine(NewFolder(), "big.bin");
             File.WriteAllBytes(big, new byte[3 * 1024 * 1024]);
             using (var phone = new Phone(data, big))

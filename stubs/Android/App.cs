@@ -59,6 +59,13 @@ namespace Android.App
 
     public class ErrorDialogFragment
     {
+        public Dialog Dialog { get; private set; }
+
+        public static ErrorDialogFragment NewInstance(Dialog dialog)
+        {
+            return new ErrorDialogFragment { Dialog = dialog };
+        }
+
         public void Show(FragmentManager manager, string tag)
         {
         }

@@ -155,7 +155,7 @@ namespace quanoZa.Droid
                 {
                     fileAttachment.Name = item.Uri.LastPathSegment;
                     extension = System.IO.Path.GetExtension(fileAttachment.Name).ToLower();
-                    fileAttachment.MimeType = Android.Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension(extension.Remove(0, 1));
+                    fileAttachment.MimeType = Android.Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension(extension.TrimStart('.'));
 
                     Java.IO.File file = new Java.IO.File(item.Uri.Path);
                     if (file.IsFile)
@@ -182,7 +182,7 @@ namespace quanoZa.Droid
                     return;
                 }
 
-                System.IO.Stream stream = ContentResolver.OpenInputStream(item.Uri);
+                using System.IO.Stream stream = ContentResolver.OpenInputStream(item.Uri);
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 stream.CopyTo(ms);
                 ms.Position = 0;
@@ -227,7 +227,7 @@ namespace quanoZa.Droid
                 Log.Error("AzureNotificationHub-LOG", "There is a problem with Google Play Services on this device: {0} - {1}", queryResult, errorString);
 
                 Dialog errorDialog = GoogleApiAvailability.Instance.GetErrorDialog(this, queryResult, InstallGooglePlayServicesId);
-                var errorFragment = new ErrorDialogFragment();
+                var errorFragment = ErrorDialogFragment.NewInstance(errorDialog);
                 errorFragment.Show(this.FragmentManager, "GooglePlayServicesDialog");
             }
 
