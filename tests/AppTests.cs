@@ -110,6 +110,21 @@ namespace quanoZa.Tests
             db.CreateOrRewriteMessage(Msg("bob", 5, "final", 1));
 
             Assert.Equal("final", db.GetMessages("bob").Single().Text);
+
+            db.CreateOrUpdateMessage(Msg("carol", 6, "same", 1));
+            db.CreateOrUpdateMessage(Msg("carol", 6, "same", 1));
+            Assert.Equal("same", db.GetMessages("carol").Single().Text);
+        }
+
+        [Fact]
+        public void TheDefaultSettingsAreAddedOnceBesideOnesThatExist()
+        {
+            var db = NewRepository();
+            db.GetSettings("UserDomain");
+
+            var names = db.GetSettingsAll().Select(s => s.Name).ToList();
+            Assert.Equal(8, names.Distinct().Count());
+            Assert.Equal(8, names.Count);
         }
 
         [Fact]

@@ -88,6 +88,7 @@ namespace quanoZa.Tests
             using (var phone = new Phone(NewFolder()))
             {
                 phone.Do("pick " + phone.N("Picker University") + " Open University");
+                Assert.Contains("Label: Login failed", phone.Tap("Button Login")); // no username: no built-in account either
                 phone.Type("Entry Username", "carol");
                 phone.Type("Entry Password", "wrong");
                 var failed = phone.Tap("Button Login");
@@ -114,9 +115,6 @@ namespace quanoZa.Tests
                 Assert.StartsWith("== Login ==", empty);
                 Assert.DoesNotContain("Signup is failed", empty);
 
-                phone.Do("pick " + phone.N("Picker University") + " Closed Institute");
-                phone.Do("pick " + phone.N("Picker University") + " Open University");
-                phone.Tap("Button Signup");
                 phone.Type("Entry Name", "Signup Tester");
                 phone.Type("Entry Email", login + "@open.example");
                 Assert.Contains("Toolbar: [fa-search]", phone.Tap("Button Signup"));
@@ -328,8 +326,12 @@ namespace quanoZa.Tests
                 Assert.Contains("[image]", bob.Tap(Path.GetFileName(photo)));
                 Assert.StartsWith("==  ==", bob.Tap("[image]"));
 
-                File.WriteAllBytes(photo, new byte[3 * 1024 * 1024]);
                 bob.Do("back");
+                bob.Do("offline");
+                Assert.Contains("toast: No connection", Attach(bob, "1", photo));
+                bob.Do("online");
+
+                File.WriteAllBytes(photo, new byte[3 * 1024 * 1024]);
                 Assert.Contains("Can't send file", Attach(bob, "1", photo));
             }
         }
@@ -349,6 +351,12 @@ namespace quanoZa.Tests
                 {
                     Assert.Equal("J17 contents", http.GetStringAsync(url).Result);
                 }
+
+                phone.Do("dismiss " + Regex.Match(phone.Screen, @"-- dialog (\d+) browser").Groups[1].Value);
+                phone.Do("offline");
+                var offline = phone.Tap(Path.GetFileName(file));
+                Assert.StartsWith("== Study group ==", offline);
+                Assert.DoesNotContain("browser:", offline);
             }
         }
 

@@ -66,7 +66,8 @@ namespace quanoZa.DB
                 return c.Id;
             }
 
-			return database.Insert (item);
+			database.Insert (item);
+			return item.Id;
 		}
 
         public IEnumerable<Message> GetMessages(string chatId, int num = 0)
@@ -108,13 +109,13 @@ namespace quanoZa.DB
         public int CreateOrUpdateMessage (Message item)
 		{
 			Message msg = GetMessage (item.MsgId);
-            if (msg != null && !msg.Text.Equals(item.Text))
+            if (msg != null && msg.Text != item.Text)
             {
                 msg.Text += Environment.NewLine + item.Text;
                 database.Update(msg);
                 return msg.Id;
             }
-            return database.Insert(item);
+            return msg != null ? msg.Id : database.Insert(item);
 		}
 
 		public int CreateOrRewriteMessage(Message item)
@@ -143,16 +144,13 @@ namespace quanoZa.DB
         public List<Settings> GetSettingsAll()
         {
             List<Settings> list = database.Table<Settings>().ToList();
-            if (list.Count < 6)
+            if (list.Count < 8)
             {
-                SaveSettings(new Settings() { Name = "UserID", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "UserLogin", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "UserName", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "UserEmail", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "UserToken", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "UserDomain", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "ContactsHashTag", Value = string.Empty });
-                SaveSettings(new Settings() { Name = "PushDeviceToken", Value = string.Empty });
+                foreach (var name in new[] { "UserID", "UserLogin", "UserName", "UserEmail", "UserToken", "UserDomain", "ContactsHashTag", "PushDeviceToken" })
+                {
+                    if (!list.Any(s => s.Name == name))
+                        SaveSettings(new Settings() { Name = name, Value = string.Empty });
+                }
 
                 list = database.Table<Settings>().ToList();
             }

@@ -30,6 +30,16 @@ namespace quanoZa.Helpers
 
         #region Methods
 
+        protected override void ClearItems()
+        {
+            foreach (var item in this)
+            {
+                item.PropertyChanged -= this.ItemPropertyChanged;
+            }
+
+            base.ClearItems();
+        }
+
         private void FullObservableCollectionCollectionChanged(
             object sender, 
             NotifyCollectionChangedEventArgs e)

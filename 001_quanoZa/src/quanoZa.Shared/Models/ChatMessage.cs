@@ -57,7 +57,7 @@ namespace quanoZa.Models
 
             set
             {
-                this._message = value.Replace("<br />", Environment.NewLine).Replace("<br/>", Environment.NewLine);
+                this._message = value?.Replace("<br />", Environment.NewLine).Replace("<br/>", Environment.NewLine);
             }
         }
 

@@ -147,11 +147,11 @@ namespace quanoZa.Services
             return string.Empty;
         }
 
-        public Task<string> GetDownloadUrl(string id, string container, string id1, string id2)
+        public async Task<string> GetDownloadUrl(string id, string container, string id1, string id2)
         {
             if (!CrossConnectivity.Current.IsConnected)
             {
-                return null;
+                return string.Empty;
             }
 
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "/api/storage/download");
@@ -173,21 +173,24 @@ namespace quanoZa.Services
 
             try
             {
-                var r = this.client.SendAsync(request).GetAwaiter().GetResult();
-                return Task.FromResult(r.Content.ReadAsStringAsync().Result.Replace("\"", ""));
+                var r = await this.client.SendAsync(request);
+                if (r.IsSuccessStatusCode)
+                {
+                    return (await r.Content.ReadAsStringAsync()).Replace("\"", "");
+                }
             }
             catch (Exception)
             {
             }
 
-            return null;
+            return string.Empty;
         }
 
-        public Task<string> GetUploadUrl(string id, string container, string id1, string id2)
+        public async Task<string> GetUploadUrl(string id, string container, string id1, string id2)
         {
             if (!CrossConnectivity.Current.IsConnected)
             {
-                return null;
+                return string.Empty;
             }
 
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "/api/storage/upload");
@@ -205,10 +208,19 @@ namespace quanoZa.Services
 
             request.Headers.Add("file", id);
 
-            var r = this.client.SendAsync(request).GetAwaiter().GetResult();
+            try
+            {
+                var r = await this.client.SendAsync(request);
+                if (r.IsSuccessStatusCode)
+                {
+                    return (await r.Content.ReadAsStringAsync()).Replace("\"", "");
+                }
+            }
+            catch (Exception)
+            {
+            }
 
-            return
-                Task.FromResult(r.Content.ReadAsStringAsync().Result.Replace("\"", ""));
+            return string.Empty;
         }
 
         public string UploadFile(string fileName, string url, System.IO.Stream file)
@@ -224,7 +236,7 @@ namespace quanoZa.Services
             var ext = System.IO.Path.GetExtension(fileName).ToUpper();
             request.Content.Headers.ContentType = new MediaTypeHeaderValue(MimeTypes.GetMimeType(fileName));
 
-            HttpClient httpClient2 = new HttpClient(new NativeMessageHandler());
+            using HttpClient httpClient2 = new HttpClient(new NativeMessageHandler());
             var response = httpClient2.SendAsync(request).GetAwaiter().GetResult();
 
             if (response.IsSuccessStatusCode)
@@ -248,7 +260,7 @@ namespace quanoZa.Services
                 string id1 = App.CurrentUser.Id;
                 string id2 = msg.ThreadId;
 
-                url = this.GetDownloadUrl(fileName, null, id1, id2).GetAwaiter().GetResult();
+                url = await this.GetDownloadUrl(fileName, null, id1, id2);
             }
 
             if (!string.IsNullOrEmpty(url))

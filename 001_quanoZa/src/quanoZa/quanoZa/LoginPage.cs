@@ -27,6 +27,7 @@ namespace quanoZa {
 
         protected override async void OnAppearing() {
             BusyActivityIndicator.IsRunning = true;
+            DomainsPicker.Focused -= this.DomainsPicker_Focused;
             DomainsPicker.Focused += this.DomainsPicker_Focused;
 
             if (DomainsPicker.Items.Count == 0) {
@@ -99,20 +100,17 @@ namespace quanoZa {
         async void SignupUser() {
             BusyActivityIndicator.IsRunning = true;
 
-            App.Settings.Clear();
-            App.Database.DeleteAll();
-
             if (!string.IsNullOrEmpty(usernameEntry.Text?.Trim()) && !string.IsNullOrEmpty(passwordEntry.Text?.Trim())
                 && !string.IsNullOrEmpty(nameEntry.Text?.Trim()) && !string.IsNullOrEmpty(emailEntry.Text)) {
+                App.Settings.Clear();
+                App.Database.DeleteAll();
                 App.CurrentUser.Login = usernameEntry.Text.TrimEnd().TrimStart();
                 App.CurrentUser.Password = passwordEntry.Text;
                 App.CurrentUser.Username = nameEntry.Text.Trim();
                 App.CurrentUser.Email = emailEntry.Text.Trim();
             }
             else {
-                App.CurrentUser.Login = Constants.Username;
-                App.CurrentUser.Password = Constants.Password;
-                App.CurrentUser.Domain = Constants.Domain;
+                messageLabel.Text = "Fill in all fields";
                 BusyActivityIndicator.IsRunning = false;
                 return;
             }
@@ -174,9 +172,7 @@ namespace quanoZa {
                 App.CurrentUser.Password = passwordEntry.Text;
             }
             else {
-                App.CurrentUser.Login = Constants.Username;
-                App.CurrentUser.Password = Constants.Password;
-                App.CurrentUser.Domain = Constants.Domain;
+                App.CurrentUser.Login = string.Empty;
             }
 
             bool success = await AreCredentialsCorrect(App.CurrentUser);
@@ -200,9 +196,7 @@ namespace quanoZa {
 
         async Task<bool> AreCredentialsCorrect(User user) {
             if (string.IsNullOrEmpty(user.Login)) {
-                user.Login = Constants.Username;
-                user.Password = Constants.Password;
-                user.Domain = Constants.Domain;
+                return false;
             }
 
             var _chatServices = DependencyService.Get<IChatServices>();

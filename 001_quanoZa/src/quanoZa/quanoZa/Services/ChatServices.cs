@@ -71,7 +71,7 @@ namespace quanoZa.Services
 
             if (obj.NewState == ConnectionState.Disconnected && !_disconnectRequested)
             {
-                RestoreConnection();
+                TaskHelpers.LogExceptions(Task.Delay(5000).ContinueWith(t => RestoreConnection()));
             }
 
             if (obj.NewState == ConnectionState.Connected)
@@ -107,73 +107,73 @@ namespace quanoZa.Services
             {
                 _proxy.On<string, string>("MessageReceived", (username, text) =>
                 {
-                    OnMessageReceived(this, new ChatMessage() { Name = username, Message = text });                    
+                    OnMessageReceived?.Invoke(this, new ChatMessage() { Name = username, Message = text });                    
                 });
 
                 _proxy.On<Models.ChatMessage>("MessageReceivedObj", (msg) =>
                 {
-                    OnMessageReceived(this, msg);
+                    OnMessageReceived?.Invoke(this, msg);
                 });
 
                 _proxy.On<Helpers.ContactsInfoResponseDTO>("onConnectedMobile", (contactsInfo) =>
                 {
-                    OnConnected(this, contactsInfo);
+                    OnConnected?.Invoke(this, contactsInfo);
                 });
 
                 _proxy.On<Models.ChatMessage[]>("onGetHistory", (messages) =>
                 {
-                    OnGetThreadHistoryResponse(this, messages);
+                    OnGetThreadHistoryResponse?.Invoke(this, messages);
                 });
 
                 _proxy.On<Models.ChatMessage[]>("onGetNewMessages", (messages) =>
                 {
-                    OnGetThreadHistoryAppendResponse(this, messages);
+                    OnGetThreadHistoryAppendResponse?.Invoke(this, messages);
                 });
 
                 _proxy.On<int, Models.ChatMessage[], int>("OnGetThreadHistoryResponse", (id, messages, index) =>
                 {
-                    OnGetThreadHistoryResponse(this, messages);
+                    OnGetThreadHistoryResponse?.Invoke(this, messages);
                 });
 
 
                 _proxy.On<Models.ChatMessage>("onMessage", (message) =>
                 {
-                    OnMessageReceived(this, message);
+                    OnMessageReceived?.Invoke(this, message);
                 });
 
                 _proxy.On<Chat>("onNewUserConnected", (user) =>
                 {
-                    OnNewUserConnected(this, user);
+                    OnNewUserConnected?.Invoke(this, user);
                 });
 
                 _proxy.On<string, string>("onUserDisconnected", (id, name) =>
                 {
-                    OnUserDisconnected(this, id);
+                    OnUserDisconnected?.Invoke(this, id);
                 });
 
                 _proxy.On<Chat>("onNewThreadStarted", (thread) =>
                 {
-                    OnNewThreadStarted(this, thread);
+                    OnNewThreadStarted?.Invoke(this, thread);
                 });
 
                 _proxy.On<SearchResultDTO>("onSearchResult", (results) =>
                 {
-                    OnSearchResponse(this, results);
+                    OnSearchResponse?.Invoke(this, results);
                 });
 
                 _proxy.On<string, string>("onNewThreadCreated", (id, title) =>
                 {
-                    OnNewThreadCreated(this, new Chat() { ThreadId = id, Title = title });
+                    OnNewThreadCreated?.Invoke(this, new Chat() { ThreadId = id, Title = title });
                 });
 
                 _proxy.On<string, Chat[]>("onGetUsersInGroupThreadResponse", (threadId, users) =>
                 {
-                    OnGetUsersInGroupThreadResponse(this, users);
+                    OnGetUsersInGroupThreadResponse?.Invoke(this, users);
                 });
 
                 _proxy.On<string, string>("onError", (errorClass, errorName) =>
                 {
-                    OnError(this, new ChatError() { Class = errorClass, Name = errorName });
+                    OnError?.Invoke(this, new ChatError() { Class = errorClass, Name = errorName });
                 });
 
                 _init = true;
@@ -355,26 +355,26 @@ namespace quanoZa.Services
 
         }
 
-        public Task<List<Chat>> GetUsersInGroupThread(string threadId)
+        public async Task<List<Chat>> GetUsersInGroupThread(string threadId)
         {
             if (IsConnected)
             {
-                var items = _proxy.Invoke<List<Chat>>("getUsersInGroupThread", threadId).GetAwaiter().GetResult();
-                return Task.FromResult(items);
+                var items = await _proxy.Invoke<List<Chat>>("getUsersInGroupThread", threadId);
+                return items;
             }
 
-            return Task.FromResult(new List<Chat>());
+            return new List<Chat>();
         }
 
-        public Task<SearchResultDTO> GetUsersInGroupUnit(string groupId)
+        public async Task<SearchResultDTO> GetUsersInGroupUnit(string groupId)
         {
             if (IsConnected)
             {
-                var items = _proxy.Invoke<SearchResultDTO>("getGroupUnitMembers", groupId, string.Empty).GetAwaiter().GetResult();
-                return Task.FromResult(items);
+                var items = await _proxy.Invoke<SearchResultDTO>("getGroupUnitMembers", groupId, string.Empty);
+                return items;
             }
 
-            return Task.FromResult(new SearchResultDTO());
+            return new SearchResultDTO();
         }
 
         public async Task RemoveUserFromGroupThread(string threadId)
@@ -502,6 +502,7 @@ namespace quanoZa.Services
             }
             catch (Exception e)
             {
+                connection.Stop();
                 CrossLocalNotifications.Current.Show($"{App.Title}: Error in Chat service", e.Message, 1);
             }
 
@@ -536,8 +537,10 @@ namespace quanoZa.Services
             OnMessageReceived = null;
             OnConnected = null;
             OnGetThreadHistoryResponse = null;
+            OnGetThreadHistoryAppendResponse = null;
             OnNewUserConnected = null;
             OnUserDisconnected = null;
+            OnNewThreadStarted = null;
             OnSearchResponse = null;
             OnNewThreadCreated = null;
             OnGetUsersInGroupThreadResponse = null;

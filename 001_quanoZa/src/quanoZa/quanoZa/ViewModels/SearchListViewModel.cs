@@ -8,7 +8,7 @@ using Xamarin.Forms;
 
 namespace quanoZa.ViewModels
 {
-    public class SearchListViewModel
+    public class SearchListViewModel : System.ComponentModel.INotifyPropertyChanged
     {
         private IChatServices _chatServices;
 

@@ -233,7 +233,7 @@ namespace quanoZa
             });
         }
 
-        void OnItemTapped(object sender, ItemTappedEventArgs e)
+        async void OnItemTapped(object sender, ItemTappedEventArgs e)
         {
             if (e.Item != null)
             {
@@ -248,7 +248,7 @@ namespace quanoZa
 
                     if (!DependencyService.Get<IStorage>().Exists(photoName))
                     {
-                        DependencyService.Get<IRestServices>().GetUrlAndDownload(photoName, message).GetAwaiter().GetResult();
+                        await DependencyService.Get<IRestServices>().GetUrlAndDownload(photoName, message);
                         message.IsImageDownloaded = true;
                     }
                     else
@@ -265,14 +265,15 @@ namespace quanoZa
 
                     if (ViewModel.IsGroupChat)
                     {
-                        downloadUrl = DependencyService.Get<IRestServices>().GetDownloadUrl(messageData.name, ViewModel.Id, null, null).Result;
+                        downloadUrl = await DependencyService.Get<IRestServices>().GetDownloadUrl(messageData.name, ViewModel.Id, null, null);
                     }
                     else
                     {
-                        downloadUrl = DependencyService.Get<IRestServices>().GetDownloadUrl(messageData.name, null, ViewModel.Id, App.CurrentUser.Id).Result;
+                        downloadUrl = await DependencyService.Get<IRestServices>().GetDownloadUrl(messageData.name, null, App.CurrentUser.Id, ViewModel.Id);
                     }
 
-                    Device.OpenUri(new Uri(downloadUrl));
+                    if (!string.IsNullOrEmpty(downloadUrl))
+                        Device.OpenUri(new Uri(downloadUrl));
                 }
 
             }

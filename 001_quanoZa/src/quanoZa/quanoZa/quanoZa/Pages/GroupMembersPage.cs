@@ -58,7 +58,7 @@ namespace quanoZa
             Content = stackLayout;
         }
 
-        void OnItemTapped(object sender, ItemTappedEventArgs e)
+        async void OnItemTapped(object sender, ItemTappedEventArgs e)
         {
             var chat = (Chat)e.Item;
 
@@ -66,7 +66,7 @@ namespace quanoZa
             {
                 if (chat.Kind.Equals(ContactKind.GroupUnit))
                 {
-                    var result = DependencyService.Get<IChatServices>().GetUsersInGroupUnit(chat.UserId).Result;
+                    var result = await DependencyService.Get<IChatServices>().GetUsersInGroupUnit(chat.UserId);
 
                     if (chat.Users == null)
                         chat.Users = new List<Chat>();

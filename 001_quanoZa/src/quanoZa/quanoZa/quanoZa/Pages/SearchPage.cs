@@ -68,6 +68,7 @@ namespace quanoZa
             button.SetBinding(Button.CommandProperty, "SearchCommand");
 
             var stackLayout = new StackLayout();
+            stackLayout.Children.Add(title);
             stackLayout.Children.Add(searchResult);
             stackLayout.Children.Add(searchQuery);
             stackLayout.Children.Add(button);
@@ -75,13 +76,13 @@ namespace quanoZa
             Content = stackLayout;
         }
 
-        void OnItemTapped(object sender, ItemTappedEventArgs e)
+        async void OnItemTapped(object sender, ItemTappedEventArgs e)
         {
             var chat = (ChatViewModel)e.Item;
 
             if (chat.Chat.Kind == ContactKind.GroupUnit)
             {
-                var result = DependencyService.Get<IChatServices>().GetUsersInGroupUnit(chat.Chat.UserId).Result;
+                var result = await DependencyService.Get<IChatServices>().GetUsersInGroupUnit(chat.Chat.UserId);
 
                 if (chat != null)
                 {

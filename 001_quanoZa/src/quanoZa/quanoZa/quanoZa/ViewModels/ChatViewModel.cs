@@ -226,8 +226,8 @@ namespace quanoZa.ViewModels
 				}
 			}
 			set {
-				if (value.Contains ("<br />")) {
-					value =	value.Substring (value.LastIndexOf ("<br />"));
+				if (value != null && value.Contains ("<br />")) {
+					value =	value.Substring (value.LastIndexOf ("<br />") + "<br />".Length);
 				}
 				Chat.LastMessageText = value;
 				OnPropertyChanged ("LastMessageText");
@@ -450,6 +450,10 @@ namespace quanoZa.ViewModels
 			} else {				
 				url = ws.GetUploadUrl (filename, null, App.CurrentUser.Id, UserId).GetAwaiter ().GetResult ();
 			}
+			if (string.IsNullOrEmpty (url)) {
+				UserDialogs.Instance.Toast ("No connection with server");
+				return;
+			}
 			DependencyService.Get<Services.IRestServices> ().UploadFile (file.Path, url, file.GetStream ());
 			string serializedData = JsonConvert.SerializeObject (image_data);
 			string msg = string.Format ("{0} {1}", ChatMessageData.ImgKey, serializedData);
@@ -500,7 +504,11 @@ namespace quanoZa.ViewModels
 					if (IsGroupChat) {						
 						uploadUrl = DependencyService.Get<Services.IRestServices> ().GetUploadUrl (filename, Id, null, null).Result;
 					} else {						
-						uploadUrl = DependencyService.Get<Services.IRestServices> ().GetUploadUrl (filename, null, Id, App.CurrentUser.Id).Result;
+						uploadUrl = DependencyService.Get<Services.IRestServices> ().GetUploadUrl (filename, null, App.CurrentUser.Id, Id).Result;
+					}
+					if (string.IsNullOrEmpty (uploadUrl)) {
+						UserDialogs.Instance.Toast ("No connection with server");
+						return;
 					}
 					DependencyService.Get<Services.IRestServices> ().UploadFile (filename, uploadUrl, stream);
 					var content = JsonConvert.SerializeObject (new ChatMessageDataBinary () { name = filename, title = file.FileName, size = (file.DataArray.Length / 1024) });
@@ -521,6 +529,10 @@ namespace quanoZa.ViewModels
 			} else {				
 				url = ws.GetUploadUrl (fileName, null, App.CurrentUser.Id, UserId).GetAwaiter ().GetResult ();
 			}
+			if (string.IsNullOrEmpty (url)) {
+				UserDialogs.Instance.Toast ("No connection with server");
+				return;
+			}
 
 			var request = new HttpRequestMessage (HttpMethod.Put, url);
 			request.Headers.Add ("api_auth", App.BackendToken);
@@ -534,11 +546,12 @@ namespace quanoZa.ViewModels
 			} else {
 				request.Content.Headers.ContentType = new MediaTypeHeaderValue (inboundFile.MimeType);
 			}
-			await new HttpClient ().SendAsync (request).ContinueWith (task => {
-				if (task.Result.IsSuccessStatusCode) {
+			using var httpClient = new HttpClient ();
+			await httpClient.SendAsync (request).ContinueWith (task => {
+				if (task.Status == TaskStatus.RanToCompletion && task.Result.IsSuccessStatusCode) {
 					var content = JsonConvert.SerializeObject (new ChatMessageDataBinary () { name = fileName, title = inboundFile.Name, size = inboundFile.Size });
 					var msg = string.Format ("{0} {1}", ChatMessageData.BinaryKey, content);
-					ExecuteSendMessageCommand (msg);
+					Device.BeginInvokeOnMainThread (() => ExecuteSendMessageCommand (msg));
 				}
 				inboundFile.Content.Dispose(); // close it, just to be neat and avoid leaks
 				if (!string.IsNullOrEmpty(inboundFile.Path))
@@ -549,7 +562,10 @@ namespace quanoZa.ViewModels
 
 		void _chatServices_OnNewThreadCreated (object sender, Chat e)
 		{
-			ThreadId = e.ThreadId; 
+			if (e.Title == Chat.Title) {
+				ThreadId = e.ThreadId; 
+				DependencyService.Get<Services.IChatServices> ().OnNewThreadCreated -= _chatServices_OnNewThreadCreated;
+			}
 		}
 
 		public void AddUserToThread()
@@ -610,11 +626,11 @@ namespace quanoZa.ViewModels
 
 
 
-		public void ShowGroupInfo()
+		public async void ShowGroupInfo()
 		{
 			if (IsGroupChat) {
 				IsGroupInfoRequested = true;
-				var resp = DependencyService.Get<Services.IChatServices> ().GetUsersInGroupThread (ThreadId).Result;
+				var resp = await DependencyService.Get<Services.IChatServices> ().GetUsersInGroupThread (ThreadId);
 				if (Chat.Users == null) {
 					Chat.Users = new List<Chat> ();
 				} else {
