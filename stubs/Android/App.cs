@@ -59,11 +59,9 @@ namespace Android.App
 
     public class ErrorDialogFragment
     {
-        public Dialog Dialog { get; private set; }
-
         public static ErrorDialogFragment NewInstance(Dialog dialog)
         {
-            return new ErrorDialogFragment { Dialog = dialog };
+            return new ErrorDialogFragment();
         }
 
         public void Show(FragmentManager manager, string tag)

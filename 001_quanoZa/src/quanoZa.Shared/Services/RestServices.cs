@@ -171,19 +171,7 @@ namespace quanoZa.Services
 
             request.Headers.Add("file", id);
 
-            try
-            {
-                var r = await this.client.SendAsync(request);
-                if (r.IsSuccessStatusCode)
-                {
-                    return (await r.Content.ReadAsStringAsync()).Replace("\"", "");
-                }
-            }
-            catch (Exception)
-            {
-            }
-
-            return string.Empty;
+            return await this.SendForUrl(request);
         }
 
         public async Task<string> GetUploadUrl(string id, string container, string id1, string id2)
@@ -208,19 +196,7 @@ namespace quanoZa.Services
 
             request.Headers.Add("file", id);
 
-            try
-            {
-                var r = await this.client.SendAsync(request);
-                if (r.IsSuccessStatusCode)
-                {
-                    return (await r.Content.ReadAsStringAsync()).Replace("\"", "");
-                }
-            }
-            catch (Exception)
-            {
-            }
-
-            return string.Empty;
+            return await this.SendForUrl(request);
         }
 
         public string UploadFile(string fileName, string url, System.IO.Stream file)
@@ -269,6 +245,28 @@ namespace quanoZa.Services
             }
 
             return url;
+        }
+
+        #endregion
+
+        #region Methods
+
+        // The URL that the storage API answers, or an empty string when the request fails.
+        private async Task<string> SendForUrl(HttpRequestMessage request)
+        {
+            try
+            {
+                var r = await this.client.SendAsync(request);
+                if (r.IsSuccessStatusCode)
+                {
+                    return (await r.Content.ReadAsStringAsync()).Replace("\"", "");
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return string.Empty;
         }
 
         #endregion
