@@ -151,8 +151,7 @@ namespace quanoZa
             {
                 if (string.IsNullOrEmpty(CurrentUser.Password))
                     CurrentUser.Password = CurrentUser.Login;
-                Page mainPage = new ChatsListPage();
-                MainPage = new BaseNavigationPage(mainPage);
+                MainPage = new BaseNavigationPage(new ChatsListPage());
             }else
                 MainPage = new BaseNavigationPage(new LoginPage());
         }
@@ -223,8 +222,7 @@ namespace quanoZa
 
         public async void ChooseChat( FileAttachment fileInfo, string saveAsName)
         {
-            Page mainPage = new ChatsListPage(fileInfo,saveAsName);
-            var chooseChatPage = new BaseNavigationPage(mainPage);
+            var chooseChatPage = new BaseNavigationPage(new ChatsListPage(fileInfo,saveAsName));
             if (MainPage != null)
             {
                 await MainPage.Navigation.PushModalAsync(chooseChatPage);

@@ -76,8 +76,7 @@ namespace quanoZa
                     if (result.users != null)
                         chat.Users.AddRange(result.users);
 
-                    GroupMembersPage grPage = new GroupMembersPage(ViewModel.ListViewModel, new ChatViewModel(chat));
-                    Navigation.PushAsync(grPage);
+                    Navigation.PushAsync(new GroupMembersPage(ViewModel.ListViewModel, new ChatViewModel(chat)));
                 }
                 else if (!(chat.UserId.Equals(App.CurrentUser.Id)))
                 {

@@ -32,8 +32,7 @@ namespace quanoZa {
 
             if (DomainsPicker.Items.Count == 0) {
                 DomainsPicker.IsEnabled = false;
-                var _webServices = DependencyService.Get<IRestServices>();
-                domains = await _webServices.GetDomains();
+                domains = await DependencyService.Get<IRestServices>().GetDomains();
                 if (domains != null) {
                     foreach (var domain in domains) {
                         DomainsPicker.Items.Add(domain.DomainTitle);
@@ -63,8 +62,7 @@ namespace quanoZa {
 
         async void DomainsPicker_Focused(object sender, FocusEventArgs e) {
             if (DomainsPicker.Items.Count == 0) {
-                var _webServices = DependencyService.Get<IRestServices>();
-                domains = await _webServices.GetDomains();
+                domains = await DependencyService.Get<IRestServices>().GetDomains();
                 if (domains != null) {
                     foreach (var domain in domains) {
                         DomainsPicker.Items.Add(domain.DomainTitle);
@@ -131,8 +129,7 @@ namespace quanoZa {
         }
 
         async Task<bool> ProcessSignup() {
-            var _webServices = DependencyService.Get<IRestServices>();
-            var newUser = await _webServices.Signup();
+            var newUser = await DependencyService.Get<IRestServices>().Signup();
 
             if (newUser != null) {
                 App.CurrentUser.Id = newUser.Id;
@@ -148,7 +145,7 @@ namespace quanoZa {
                 App.Settings.Save("UserDomain", App.CurrentUser.Domain.DomainID.ToString());
 
                 if (!string.IsNullOrEmpty(App.Settings.Get("PushDeviceToken"))) { // add push device
-                    var resultDevice = await DependencyService.Get<IChatServices>().RegisterDevice4Push(App.Settings.Get("PushDeviceToken"));
+                    await DependencyService.Get<IChatServices>().RegisterDevice4Push(App.Settings.Get("PushDeviceToken"));
 
                 }
 
@@ -216,7 +213,7 @@ namespace quanoZa {
                 App.Settings.Save("UserDomain", user.Domain.DomainID.ToString());
 
                 if (!string.IsNullOrEmpty(App.Settings.Get("PushDeviceToken"))) { // add push device
-                    var resultDevice = await _chatServices.RegisterDevice4Push(App.Settings.Get("PushDeviceToken"));
+                    await _chatServices.RegisterDevice4Push(App.Settings.Get("PushDeviceToken"));
                 }
 
                 return true;

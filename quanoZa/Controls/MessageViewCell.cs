@@ -225,8 +225,7 @@ namespace quanoZa.Controls
 					docStack.Children.Add (img);
 
 					var docData = _viewModel.ParseMessageData as ChatMessageDataBinary;
-					var fileName = docData.title;
-					label.Text = string.Format ("{0}, {1}Kb", fileName, docData.size);
+					label.Text = string.Format ("{0}, {1}Kb", docData.title, docData.size);
 					docStack.Children.Add (label);
 
 					stack.Children.Add (docStack);

@@ -63,17 +63,7 @@ namespace quanoZa.Helpers
 
         private void ItemPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            NotifyCollectionChangedEventArgs a = new NotifyCollectionChangedEventArgs(
-                
-                NotifyCollectionChangedAction.Replace, 
-                
-                sender, 
-                
-                sender, 
-                
-                this.IndexOf((T)sender));
-
-            this.OnCollectionChanged(a);
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, sender, sender, this.IndexOf((T)sender)));
         }
 
         #endregion

@@ -143,11 +143,10 @@ namespace quanoZa.Models
                 if (message.Contains(ChatMessageData.MarketItemKey))
                 {
                     message = message.Replace(ChatMessageData.MarketItemKey, ""); // leave array
-                    var str = message.Trim();
 
                     return new ChatMessageDataMarketItems()
                            {
-                               Items = JsonConvert.DeserializeObject<List<ChatMessageDataMarketItem>>(str)
+                               Items = JsonConvert.DeserializeObject<List<ChatMessageDataMarketItem>>(message.Trim())
                            };
                 }
 

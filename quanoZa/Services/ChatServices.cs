@@ -190,7 +190,7 @@ namespace quanoZa.Services
                 if (_connection.State == ConnectionState.Connected)
                 {
                     ClientPlatform platform = ClientPlatform.Android;
-                    if (Device.RuntimePlatform == "iOS")
+                    if (Device.RuntimePlatform == Device.iOS)
                     {
                         platform = ClientPlatform.iOS;
                     }
@@ -261,7 +261,6 @@ namespace quanoZa.Services
         {
             if (!IsConnected)
                 return null;
-            var domain = usr.Domain.DomainID.ToString();
             AuthDTO result = null;
             try
             {
@@ -359,8 +358,7 @@ namespace quanoZa.Services
         {
             if (IsConnected)
             {
-                var items = await _proxy.Invoke<List<Chat>>("getUsersInGroupThread", threadId);
-                return items;
+                return await _proxy.Invoke<List<Chat>>("getUsersInGroupThread", threadId);
             }
 
             return new List<Chat>();
@@ -370,8 +368,7 @@ namespace quanoZa.Services
         {
             if (IsConnected)
             {
-                var items = await _proxy.Invoke<SearchResultDTO>("getGroupUnitMembers", groupId, string.Empty);
-                return items;
+                return await _proxy.Invoke<SearchResultDTO>("getGroupUnitMembers", groupId, string.Empty);
             }
 
             return new SearchResultDTO();
@@ -392,8 +389,7 @@ namespace quanoZa.Services
                 return null;
             try
             {
-                var result = await _proxy.Invoke<ContactDetailInfo>("getContactInfo", id);
-                return result;
+                return await _proxy.Invoke<ContactDetailInfo>("getContactInfo", id);
             }
             catch (Exception e)
             {
@@ -409,8 +405,7 @@ namespace quanoZa.Services
                 return null;
             try
             {
-                var result = await _proxy.Invoke<Chat>("findAssignedThread", id);
-                return result;
+                return await _proxy.Invoke<Chat>("findAssignedThread", id);
             }
             catch (Exception e)
             {
@@ -435,7 +430,7 @@ namespace quanoZa.Services
                 }
 
                 var chatRepo = App.Database;
-                var contacts = chatRepo.GetContacts() as List<DB.Contact>;
+                var contacts = chatRepo.GetContacts();
                 List<Chat> lastMessState = new List<Chat>();
                 foreach (var item in contacts)
                 {
@@ -514,8 +509,7 @@ namespace quanoZa.Services
         {
             if (IsConnected)
             {
-                var result = await _proxy.Invoke<string>("registerDevice4Push", pushNotificationToken);
-                return result;
+                return await _proxy.Invoke<string>("registerDevice4Push", pushNotificationToken);
             }
 
             return string.Empty;
@@ -525,8 +519,7 @@ namespace quanoZa.Services
         {
             if (IsConnected)
             {
-                var result = await _proxy.Invoke<string>("deleteDevice4Push", pushNotificationToken);
-                return result;
+                return await _proxy.Invoke<string>("deleteDevice4Push", pushNotificationToken);
             }
 
             return string.Empty;

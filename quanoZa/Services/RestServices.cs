@@ -139,9 +139,7 @@ namespace quanoZa.Services
 
             if (response.IsSuccessStatusCode)
             {
-                var json = await response.Content.ReadAsStringAsync();
-
-                return json;
+                return await response.Content.ReadAsStringAsync();
             }
 
             return string.Empty;
@@ -209,11 +207,10 @@ namespace quanoZa.Services
             StreamContent streamContent = new StreamContent(file);
             request.Content = streamContent;
 
-            var ext = System.IO.Path.GetExtension(fileName).ToUpper();
             request.Content.Headers.ContentType = new MediaTypeHeaderValue(MimeTypes.GetMimeType(fileName));
 
-            using HttpClient httpClient2 = new HttpClient(new NativeMessageHandler());
-            var response = httpClient2.SendAsync(request).GetAwaiter().GetResult();
+            using HttpClient httpClient = new HttpClient(new NativeMessageHandler());
+            var response = httpClient.SendAsync(request).GetAwaiter().GetResult();
 
             if (response.IsSuccessStatusCode)
             {
@@ -233,10 +230,7 @@ namespace quanoZa.Services
             }
             else
             {
-                string id1 = App.CurrentUser.Id;
-                string id2 = msg.ThreadId;
-
-                url = await this.GetDownloadUrl(fileName, null, id1, id2);
+                url = await this.GetDownloadUrl(fileName, null, App.CurrentUser.Id, msg.ThreadId);
             }
 
             if (!string.IsNullOrEmpty(url))

@@ -259,7 +259,7 @@ namespace quanoZa.ViewModels
 		}
 
 		public ObservableCollection<Chat> GroupMembers {
-			get { return new ObservableCollection<Chat> ((List<Chat>)Chat.Users); }
+			get { return new ObservableCollection<Chat> (Chat.Users); }
 		}
 
 		public void RemoveGroupMember(Chat user)
@@ -538,9 +538,7 @@ namespace quanoZa.ViewModels
 			request.Headers.Add ("api_auth", App.BackendToken);
 			request.Headers.Add("x-ms-blob-type", "BlockBlob");
 
-			Stream stream = inboundFile.Content;
-			request.Content = new StreamContent (stream);
-			string extension = Path.GetExtension (fileName).ToLower();
+			request.Content = new StreamContent (inboundFile.Content);
 			if (string.IsNullOrEmpty(inboundFile.MimeType)){
 				request.Content.Headers.ContentType = new MediaTypeHeaderValue (MimeTypes.GetMimeType (inboundFile.Name));
 			} else {
@@ -613,9 +611,9 @@ namespace quanoZa.ViewModels
 				var lastId = Messages.Where(i => !i.IsServiceMsg_Time).First().ID;
 				var messages = App.Database.GetMessages (Id, lastId);
 				if (messages.Count () > 0) {
-					InsertMessages ((IEnumerable<DB.Message>)messages);
+					InsertMessages (messages);
 					IsHistoryRequested = false;
-					var localId = ((DB.Message)messages.Last ()).MsgId;
+					var localId = messages.Last ().MsgId;
 					DependencyService.Get<Services.IChatServices> ().RequestHistory (Id, 0, localId);
 				} else {
 					DependencyService.Get<Services.IChatServices> ().RequestHistory (Id, lastId, 0);
@@ -640,8 +638,7 @@ namespace quanoZa.ViewModels
 					Chat.Users.AddRange (resp);
 				}
 				if (IsGroupInfoRequested) {
-					var newPage = new GroupMembersPage (ListViewModel, this);
-					Navigation.PushAsync (newPage);
+					Navigation.PushAsync (new GroupMembersPage (ListViewModel, this));
 					IsGroupInfoRequested = false;
 				}
 			}
