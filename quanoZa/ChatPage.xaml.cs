@@ -160,7 +160,7 @@ namespace quanoZa
 
 
             entry.Margin = new Thickness(0,0,0,0);
-            var button = new IconButton
+            var sendButton = new IconButton
             {
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.End,
@@ -171,9 +171,9 @@ namespace quanoZa
                 WidthRequest = 50
             };
 
-            button.SetBinding(IconButton.CommandProperty, new Binding("SendMessageCommand"));
+            sendButton.SetBinding(IconButton.CommandProperty, new Binding("SendMessageCommand"));
 
-            var button2 = new IconButton
+            var attachButton = new IconButton
             {
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.Start,
@@ -184,8 +184,8 @@ namespace quanoZa
                 WidthRequest = 40
             };
 
-            button2.SetBinding(IconButton.CommandProperty, new Binding("AttachFileCommand"));
-            button2.Margin = new Thickness(0, 0, 0, 0);
+            attachButton.SetBinding(IconButton.CommandProperty, new Binding("AttachFileCommand"));
+            attachButton.Margin = new Thickness(0, 0, 0, 0);
 
 
             StackLayout inputLayout = new StackLayout() {
@@ -196,9 +196,9 @@ namespace quanoZa
                 Padding = 0
             };
 
-            inputLayout.Children.Add(button2);
+            inputLayout.Children.Add(attachButton);
             inputLayout.Children.Add(entry);
-            inputLayout.Children.Add(button);
+            inputLayout.Children.Add(sendButton);
 
 
             StackLayout stackLayout = new StackLayout();
@@ -253,8 +253,7 @@ namespace quanoZa
                     }
                     else
                     {
-                        DisplayPhotoPage displayPhoto = new DisplayPhotoPage(photoName);
-                        Navigation.PushAsync(displayPhoto);
+                        Navigation.PushAsync(new DisplayPhotoPage(photoName));
                     }
                 }
 

@@ -43,14 +43,14 @@ namespace quanoZa
             {
                 if (!String.IsNullOrEmpty(entryPswd.Text))
                 {
-                    var isPswdUpdated = await DependencyService.Get<IRestServices>().UpdatePswd(entryPswd.Text);
-                    if (String.IsNullOrEmpty(isPswdUpdated))
+                    var newToken = await DependencyService.Get<IRestServices>().UpdatePswd(entryPswd.Text);
+                    if (String.IsNullOrEmpty(newToken))
                         lblInfo.Text = "Error updating password";
                     else
                     {
                         lblInfo.Text = "Password is updated";
-                        App.CurrentUser.Password = isPswdUpdated;
-                        App.Settings.Save("UserToken", isPswdUpdated);
+                        App.CurrentUser.Password = newToken;
+                        App.Settings.Save("UserToken", newToken);
                     }
                 }
             };

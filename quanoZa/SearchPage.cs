@@ -94,12 +94,12 @@ namespace quanoZa
                     if(result.users != null)
                         chat.Chat.Users.AddRange(result.users);
 
-                    GroupMembersPage searchPage = new GroupMembersPage(ViewModel.Contacts, chat);
+                    GroupMembersPage membersPage = new GroupMembersPage(ViewModel.Contacts, chat);
 
                     if(ViewModel.GroupChat != null)
-                        searchPage.OnUserSelected += InviteUser;
+                        membersPage.OnUserSelected += InviteUser;
 
-                    Navigation.PushAsync(searchPage);
+                    Navigation.PushAsync(membersPage);
                 }
             }
             else
