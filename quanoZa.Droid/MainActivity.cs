@@ -144,10 +144,6 @@ namespace quanoZa.Droid
 
                 //received file from explorer
                 string extension = string.Empty;
-                double fileSize = 0;
-
-                var fileUri = Intent.GetParcelableExtra(Intent.ExtraStream) as Android.Net.Uri;
-                string sendingText = Intent.GetStringExtra(Intent.ExtraSubject);
 
                 Android.Content.ClipData.Item item = Intent.ClipData.GetItemAt(0);
                 
@@ -166,7 +162,6 @@ namespace quanoZa.Droid
                 else
                 {
                     ICursor cursor = ContentResolver.Query(item.Uri, null, null, null, null);
-                    int nameIndex = cursor.GetColumnIndexOrThrow(MediaStore.MediaColumns.DisplayName);
                     cursor.MoveToFirst();
 
                     fileAttachment.Name = cursor.GetString(cursor.GetColumnIndexOrThrow(MediaStore.MediaColumns.DisplayName));

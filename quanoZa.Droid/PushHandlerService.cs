@@ -59,7 +59,7 @@ namespace quanoZa.Droid
 
             try
             {
-                var hubRegistration = Hub.Register(registrationId, tags.ToArray());
+                Hub.Register(registrationId, tags.ToArray());
             }
             catch (System.Exception ex)
             {

@@ -30,7 +30,6 @@ namespace Android.Content
         public const string ActionSend = "android.intent.action.SEND";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string ExtraStream = "android.intent.extra.STREAM";
-        public const string ExtraSubject = "android.intent.extra.SUBJECT";
 
         public Intent()
         {
@@ -72,10 +71,6 @@ namespace Android.Content
             (Extras ?? (Extras = new Bundle())).Put(name, value);
             return this;
         }
-
-        public object GetParcelableExtra(string name) => Extras?.Get(name);
-
-        public string GetStringExtra(string name) => Extras?.GetString(name);
     }
 
     public class ClipData
